@@ -6,7 +6,7 @@ namespace FENVOZO.XRaySource
     /// Holds the last values reported by the device; each setter raises PropertyChanged even when
     /// the value is unchanged, so listeners see every poll.
     /// </summary>
-    public class CPXRaySourceState : IXRaySourceState, INotifyPropertyChanged
+    public partial class CPXRaySourceState : IXRaySourceState, INotifyPropertyChanged
     {
         bool m_IsConnected;
         public bool IsConnected

@@ -1,4 +1,3 @@
-using FENVOZO.Models.XRaySourceNS;
 using System.IO.Ports;
 
 namespace FENVOZO.XRaySource

@@ -1,4 +1,3 @@
-using FENVOZO.Models.XRaySourceNS;
 using System.ComponentModel;
 using System.IO.Ports;
 
