@@ -407,13 +407,12 @@ namespace FENVOZO.XRaySource
                             int index = -1;
                             FeedBackHandler af = null;
 
-                            // Chooses the header whose first occurrence lies furthest into the
-                            // text. Everything in front of that point is discarded as leftover
-                            // bytes.
+                            // Chooses the header that occurs first in the text. Only the bytes
+                            // in front of it are discarded as leftover bytes.
                             foreach (var f in m_AvailableFeedback)
                             {
                                 var idx = remain.IndexOf(f.Header);
-                                if (idx >= 0 && idx > index)
+                                if (idx >= 0 && (index < 0 || idx < index))
                                 {
                                     index = idx;
                                     af = f;
