@@ -172,7 +172,6 @@ namespace FENVOZO.XRaySource
                     }
                 }
             });
-            th.SetApartmentState(ApartmentState.STA);
             th.Name = "CommandProc";
             th.Start();
         }

@@ -142,7 +142,6 @@ namespace FENVOZO.XRaySource
                     }
                 }
             );
-            t.SetApartmentState(ApartmentState.STA);
             t.Name = "CommandProc";
             t.Start();
         }

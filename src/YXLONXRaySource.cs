@@ -211,7 +211,6 @@ namespace FENVOZO.XRaySource
                         }
                     }
                 });
-            refreshThread.SetApartmentState(ApartmentState.STA);
             refreshThread.Name = "CommandProc";
             refreshThread.Start();
         }
