@@ -36,13 +36,33 @@ namespace FENVOZO.Models
             m_CanExecute = canExecute;
         }
 
-        public string Name { get; set; }
+        private string m_Name;
+        public string Name
+        {
+            get { return m_Name; }
+            set { m_Name = value; }
+        }
 
-        public string HelpText { get; set; }
+        private string m_HelpText;
+        public string HelpText
+        {
+            get { return m_HelpText; }
+            set { m_HelpText = value; }
+        }
 
-        public string DisplayImageUrl { get; set; }
+        private string m_DisplayImageUrl;
+        public string DisplayImageUrl
+        {
+            get { return m_DisplayImageUrl; }
+            set { m_DisplayImageUrl = value; }
+        }
 
-        public bool InHelpMode { get; set; }
+        private bool m_InHelpMode;
+        public bool InHelpMode
+        {
+            get { return m_InHelpMode; }
+            set { m_InHelpMode = value; }
+        }
 
         public event EventHandler CanExecuteChanged;
 

@@ -49,13 +49,33 @@ namespace TubeStandIn
         /// <summary>
         /// Held in the protocol's own units, as the commands send them.
         /// </summary>
-        public int KV { get; private set; }
+        private int m_KV;
+        public int KV
+        {
+            get { return m_KV; }
+            private set { m_KV = value; }
+        }
 
-        public int MA { get; private set; }
+        private int m_MA;
+        public int MA
+        {
+            get { return m_MA; }
+            private set { m_MA = value; }
+        }
 
-        public int Time { get; private set; }
+        private int m_Time;
+        public int Time
+        {
+            get { return m_Time; }
+            private set { m_Time = value; }
+        }
 
-        public bool XRayOn { get; private set; }
+        private bool m_XRayOn;
+        public bool XRayOn
+        {
+            get { return m_XRayOn; }
+            private set { m_XRayOn = value; }
+        }
 
         /// <summary>
         /// Opens the pseudo-terminal pair, starts answering and returns the slave's path: the port
