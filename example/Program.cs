@@ -40,9 +40,6 @@ namespace Example
             source.StopExp();
             Thread.Sleep(6000);
             Print("Stopped", source);
-
-            // The drivers' worker threads are foreground threads.
-            Environment.Exit(0);
         }
 
         static void Print(string step, IXRaySource source)

@@ -29,6 +29,12 @@ namespace FENVOZO.XRaySource
         private Queue m_CommandQueue = Queue.Synchronized(new Queue());
         private AutoResetEvent m_CommandExecuted = new AutoResetEvent(false);
         private AutoResetEvent m_CommandEnqueue = new AutoResetEvent(false);
+        /// <summary>
+        /// Held by whoever has a command on the line, the drain thread or a waited send, so the
+        /// two never write the port or share CurrentCmdStr at once.
+        /// </summary>
+        private object m_SendLocker = new object();
+        private Thread m_CommandProc = null;
         private string m_RecievedBuffer = string.Empty;
         /// <summary>
         /// Holds the last text written; the receive handler only signals completion when the reply
@@ -88,8 +94,8 @@ namespace FENVOZO.XRaySource
         }
 
         /// <summary>
-        /// Turning on starts a pool thread that calls RefreshState every second for the life of the
-        /// process; setting the flag back to false does not end that loop.
+        /// Turning on starts a pool thread that queues a RefreshState round every second, once the
+        /// last round has drained, until the flag is set back to false.
         /// </summary>
         private void AutoRefreshState(bool on)
         {
@@ -99,9 +105,12 @@ namespace FENVOZO.XRaySource
                 SendCommand("#CSTOFF\r", true);
                 System.Threading.ThreadPool.QueueUserWorkItem((o) =>
                     {
-                        while (true)
+                        while (m_IsAutoRefresh)
                         {
-                            RefreshState();
+                            if (m_CommandQueue.Count == 0)
+                            {
+                                RefreshState();
+                            }
                             System.Threading.Thread.Sleep(1000);
                         }
                     });
@@ -119,10 +128,15 @@ namespace FENVOZO.XRaySource
 
         /// <summary>
         /// The loop wakes on each enqueue signal and empties the queue, so several commands queued
-        /// between signals still all go out in order.
+        /// between signals still all go out in order. One background thread per instance, however
+        /// often Initialize is tried.
         /// </summary>
         private void StartCommandProc()
         {
+            if (m_CommandProc != null)
+            {
+                return;
+            }
             Thread th = new Thread(() =>
             {
                 while (true)
@@ -130,50 +144,55 @@ namespace FENVOZO.XRaySource
                     m_CommandEnqueue.WaitOne();
                     while (m_CommandQueue.Count > 0)
                     {
-                        if (SendData("#NEWOP\n"))
+                        lock (m_SendLocker)
                         {
-                            // A timeout is only logged; the queued command is sent anyway, so a
-                            // silent device costs up to 4 s per command.
-                            if (!m_CommandExecuted.WaitOne(2000))
+                            if (SendData("#NEWOP\n"))
                             {
-                                Console.WriteLine("Send command timeout:{0}", "#NEWOP\n");
-                            }
-                        }
-                        else
-                        {
-                            Console.WriteLine("Send command failed:{0}", "#NEWOP\n");
-                        }
-                        string cmd = string.Empty;
-                        lock (m_CommandQueue.SyncRoot)
-                        {
-                            if (m_CommandQueue.Count > 0)
-                            {
-                                cmd = m_CommandQueue.Dequeue() as string;
-                            }
-                        }
-                        if (!string.IsNullOrEmpty(cmd))
-                        {
-                            if (SendData(cmd))
-                            {
+                                // A timeout is only logged; the queued command is sent anyway, so a
+                                // silent device costs up to 4 s per command.
                                 if (!m_CommandExecuted.WaitOne(2000))
                                 {
-                                    Console.WriteLine("Send command timeout:{0}", cmd);
+                                    Console.WriteLine("Send command timeout:{0}", "#NEWOP\n");
                                 }
                             }
                             else
                             {
-                                Console.WriteLine("Send command failed:{0}", cmd);
-                                // Pause after a write failure so a lost port does not spin the
-                                // loop at full speed.
-                                Thread.Sleep(1000);
+                                Console.WriteLine("Send command failed:{0}", "#NEWOP\n");
                             }
+                            string cmd = string.Empty;
+                            lock (m_CommandQueue.SyncRoot)
+                            {
+                                if (m_CommandQueue.Count > 0)
+                                {
+                                    cmd = m_CommandQueue.Dequeue() as string;
+                                }
+                            }
+                            if (!string.IsNullOrEmpty(cmd))
+                            {
+                                if (SendData(cmd))
+                                {
+                                    if (!m_CommandExecuted.WaitOne(2000))
+                                    {
+                                        Console.WriteLine("Send command timeout:{0}", cmd);
+                                    }
+                                }
+                                else
+                                {
+                                    Console.WriteLine("Send command failed:{0}", cmd);
+                                    // Pause after a write failure so a lost port does not spin the
+                                    // loop at full speed.
+                                    Thread.Sleep(1000);
+                                }
 
+                            }
                         }
                     }
                 }
             });
             th.Name = "CommandProc";
+            th.IsBackground = true;
             th.Start();
+            m_CommandProc = th;
         }
 
         private IKVMAConstraintValidator m_KVMAConstraintValidator = null;
@@ -203,6 +222,8 @@ namespace FENVOZO.XRaySource
             }
             Console.WriteLine("RS232_DataReceived:{0}", m_RecievedBuffer);
             str = m_RecievedBuffer;
+            // Emptied once handled, so a line-end arriving on its own does not handle it again.
+            m_RecievedBuffer = string.Empty;
             if (str.ToUpperInvariant().StartsWith("!TYPE"))
             {
                 try
@@ -379,34 +400,40 @@ namespace FENVOZO.XRaySource
         }
 
         /// <summary>
-        /// With wait, the send runs on the caller's thread and blocks up to 4 s in total; without
-        /// it, the command is only queued and returns at once.
+        /// With wait, the send runs on the caller's thread and blocks up to 4 s in total, after any
+        /// command the drain thread has on the line; without it, the command is only queued and
+        /// returns at once.
         /// </summary>
         private void SendCommand(string data, bool wait = false)
         {
             if (wait)
             {
-                if (SendData("#NEWOP\n"))
+                lock (m_SendLocker)
                 {
-                    if (!m_CommandExecuted.WaitOne(2000))
+                    // A completion left from an earlier command must not release this wait.
+                    m_CommandExecuted.Reset();
+                    if (SendData("#NEWOP\n"))
                     {
-                        Console.WriteLine("Send command timeout:{0}", "#NEWOP\n");
+                        if (!m_CommandExecuted.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", "#NEWOP\n");
+                        }
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", "#NEWOP\n");
-                }
-                if (SendData(data))
-                {
-                    if (!m_CommandExecuted.WaitOne(2000))
+                    else
                     {
-                        Console.WriteLine("Send command timeout:{0}", data);
+                        Console.WriteLine("Send command failed:{0}", "#NEWOP\n");
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", data);
+                    if (SendData(data))
+                    {
+                        if (!m_CommandExecuted.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", data);
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("Send command failed:{0}", data);
+                    }
                 }
             }
             else

@@ -9,13 +9,13 @@ namespace FENVOZO.XRaySource
     {
         public static void WriteLine(string format, params object[] arg)
         {
-            // The timestamp is placed into the format string itself, so braces in it would break
-            // formatting; the values are then passed through unchanged.
-            System.Console.WriteLine(string.Format("[{0}] {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), format), arg);
+            // The text is only treated as a format when values are given, so a plain text with
+            // braces in it is printed as it is.
+            System.Console.WriteLine(string.Format("[{0}] {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), arg.Length > 0 ? string.Format(format, arg) : format));
         }
         public static void Write(string format, params object[] arg)
         {
-            System.Console.Write(string.Format("[{0}] {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), format), arg);
+            System.Console.Write(string.Format("[{0}] {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), arg.Length > 0 ? string.Format(format, arg) : format));
         }
 
         public static void WriteLine(object obj)

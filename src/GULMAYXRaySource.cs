@@ -23,6 +23,12 @@ namespace FENVOZO.XRaySource
         System.Collections.Queue m_CommandQueue = System.Collections.Queue.Synchronized(new System.Collections.Queue());
         AutoResetEvent m_CommandExecuted = new AutoResetEvent(false);
         AutoResetEvent m_CommandEnqueue = new AutoResetEvent(false);
+        /// <summary>
+        /// Held by whoever has a command on the line, the worker or a direct send, so the two
+        /// never write the port or share CurrentCmdStr at once.
+        /// </summary>
+        object m_SendLocker = new object();
+        Thread m_CommandProc = null;
         string m_RecievedBuffer = string.Empty;
 
         private bool m_IsAutoRefresh = false;
@@ -55,8 +61,11 @@ namespace FENVOZO.XRaySource
                 m_RS232.DataReceived += RS232_DataReceived;
 
                 // This sent directly with wait set, so Initialize blocks for up to 2 s until a
-                // "!P" reply arrives.
-                SendCommand("!P000\r", true); //pos on;
+                // "!P" reply arrives; without one, it fails below like any other failure.
+                if (!SendCommand("!P000\r", true)) //pos on;
+                {
+                    throw new TimeoutException("No reply to power on");
+                }
 
                 AutoRefreshState(true);
             }
@@ -81,13 +90,16 @@ namespace FENVOZO.XRaySource
             m_IsAutoRefresh = on;
             if (on)
             {
-                // This loop has no exit and never reads m_IsAutoRefresh. Once started, it enqueues
-                // five queries every second for the life of the process.
+                // Once started, it enqueues the five queries every second, once the last round has
+                // drained, until m_IsAutoRefresh is cleared.
                 System.Threading.ThreadPool.QueueUserWorkItem((o) => // auto refresh state
                 {
-                    while (true)
+                    while (m_IsAutoRefresh)
                     {
-                        RefreshState();
+                        if (m_CommandQueue.Count == 0)
+                        {
+                            RefreshState();
+                        }
                         System.Threading.Thread.Sleep(1000);
                     }
                 }
@@ -97,6 +109,11 @@ namespace FENVOZO.XRaySource
 
         private void StartCommandProc()
         {
+            // One background worker per instance, however often Initialize is tried.
+            if (m_CommandProc != null)
+            {
+                return;
+            }
             Thread t = new Thread(() =>
                 {
                     while (true)
@@ -120,22 +137,25 @@ namespace FENVOZO.XRaySource
 
                             if (!string.IsNullOrEmpty(cmd))
                             {
-                                if (SendData(cmd))
+                                lock (m_SendLocker)
                                 {
-                                    // The reply handler sets this event only when the reply prefix
-                                    // matches CurrentCmdStr. An unmatched reply costs the full 2 s
-                                    // timeout before the next command is sent.
-                                    if (!m_CommandExecuted.WaitOne(2000))
+                                    if (SendData(cmd))
                                     {
-                                        Console.WriteLine("Send command timeout:{0}", cmd);
+                                        // The reply handler sets this event only when the reply prefix
+                                        // matches CurrentCmdStr. An unmatched reply costs the full 2 s
+                                        // timeout before the next command is sent.
+                                        if (!m_CommandExecuted.WaitOne(2000))
+                                        {
+                                            Console.WriteLine("Send command timeout:{0}", cmd);
+                                        }
                                     }
-                                }
-                                else
-                                {
-                                    Console.WriteLine("Send command failed:{0}", cmd);
-                                    // After a write failure the worker waits 1 s before trying the
-                                    // next command, so a dead port does not spin the loop.
-                                    Thread.Sleep(1000);
+                                    else
+                                    {
+                                        Console.WriteLine("Send command failed:{0}", cmd);
+                                        // After a write failure the worker waits 1 s before trying the
+                                        // next command, so a dead port does not spin the loop.
+                                        Thread.Sleep(1000);
+                                    }
                                 }
                             }
                         }
@@ -143,7 +163,9 @@ namespace FENVOZO.XRaySource
                 }
             );
             t.Name = "CommandProc";
+            t.IsBackground = true;
             t.Start();
+            m_CommandProc = t;
         }
 
         /// <summary>
@@ -188,6 +210,8 @@ namespace FENVOZO.XRaySource
                 // separately. Parentheses are stripped so that "(?V050)" parses the same as
                 // "?V050".
                 string[] rbuff = m_RecievedBuffer.Split(new [] { "\r" }, StringSplitOptions.RemoveEmptyEntries);
+                // Emptied once split, so a line-end arriving on its own does not handle it again.
+                m_RecievedBuffer = string.Empty;
                 foreach (string st in rbuff)
                 {
                     if (!string.IsNullOrEmpty(st))
@@ -343,25 +367,31 @@ namespace FENVOZO.XRaySource
         }
 
         /// <summary>
-        /// wait = true writes at once on the caller's thread and blocks for up to 2 s for the
-        /// reply. wait = false only enqueues the command and returns.
+        /// wait = true writes on the caller's thread, after any command the worker has on the line,
+        /// and blocks for up to 2 s for the reply; it returns false if none came. wait = false only
+        /// enqueues the command and returns.
         /// </summary>
-        private void SendCommand(string data, bool wait=false)
+        private bool SendCommand(string data, bool wait=false)
         {
             if (wait)
             {
-                if (SendData(data))
+                lock (m_SendLocker)
                 {
-                    if (!m_CommandExecuted.WaitOne(2000))
+                    // A completion left from an earlier command must not release this wait.
+                    m_CommandExecuted.Reset();
+                    if (SendData(data))
                     {
-                        Console.WriteLine("Send command timeout:{0}", data);
-                        return;
+                        if (!m_CommandExecuted.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", data);
+                            return false;
+                        }
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", data);
-                    return;
+                    else
+                    {
+                        Console.WriteLine("Send command failed:{0}", data);
+                        return false;
+                    }
                 }
             }
             else
@@ -369,6 +399,7 @@ namespace FENVOZO.XRaySource
                 m_CommandQueue.Enqueue(data);
                 m_CommandEnqueue.Set();
             }
+            return true;
         }
 
         private bool SendData(string data)
@@ -466,8 +497,8 @@ namespace FENVOZO.XRaySource
                 m_CommandQueue.Clear();
             }
 
-            // The event is pre-set so a worker blocked on an earlier command is released at once.
-            // This Set can also satisfy the direct wait below before the real reply arrives.
+            // The event is pre-set so a worker blocked on an earlier command is released at once;
+            // the direct send below resets it before it writes.
             m_CommandExecuted.Set();
             SendCommand("!X\r", true);
         }

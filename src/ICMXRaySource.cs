@@ -23,6 +23,11 @@ namespace FENVOZO.XRaySource
         System.Collections.Queue m_CommandQueue = System.Collections.Queue.Synchronized(new System.Collections.Queue());
         AutoResetEvent m_CommandExecuted = new AutoResetEvent(false);
         AutoResetEvent m_CommandEnqueue = new AutoResetEvent(false);
+        /// <summary>
+        /// Held by whoever has a command on the line, the worker or a direct send, so the two
+        /// never write the port or share CurrentCmdStr at once.
+        /// </summary>
+        object m_SendLocker = new object();
         string m_RecievedBuffer = string.Empty;
 
         private bool m_IsAutoRefresh = false;
@@ -75,11 +80,16 @@ namespace FENVOZO.XRaySource
             m_IsAutoRefresh = on;
             if (on)
             {
+                // A round is queued every second, once the last one has drained, until
+                // m_IsAutoRefresh is cleared.
                 System.Threading.ThreadPool.QueueUserWorkItem((o) => // auto refresh state
                 {
-                    while (true)
+                    while (m_IsAutoRefresh)
                     {
-                        RefreshState();
+                        if (m_CommandQueue.Count == 0)
+                        {
+                            RefreshState();
+                        }
                         System.Threading.Thread.Sleep(1000);
                     }
                 }
@@ -107,17 +117,20 @@ namespace FENVOZO.XRaySource
 
                             if (!string.IsNullOrEmpty(cmd))
                             {
-                                if (SendData(cmd))
+                                lock (m_SendLocker)
                                 {
-                                    if (!m_CommandExecuted.WaitOne(2000))
+                                    if (SendData(cmd))
                                     {
-                                        Console.WriteLine("Send command timeout:{0}", cmd);
+                                        if (!m_CommandExecuted.WaitOne(2000))
+                                        {
+                                            Console.WriteLine("Send command timeout:{0}", cmd);
+                                        }
                                     }
-                                }
-                                else
-                                {
-                                    Console.WriteLine("Send command failed:{0}", cmd);
-                                    Thread.Sleep(1000);
+                                    else
+                                    {
+                                        Console.WriteLine("Send command failed:{0}", cmd);
+                                        Thread.Sleep(1000);
+                                    }
                                 }
                             }
                         }
@@ -125,6 +138,7 @@ namespace FENVOZO.XRaySource
                 }
             );
             t.Name = "CommandProc";
+            t.IsBackground = true;
             t.Start();
         }
 
@@ -159,6 +173,8 @@ namespace FENVOZO.XRaySource
             Console.WriteLine("RS232_DataReceived:{0}", m_RecievedBuffer);
 
             result = m_RecievedBuffer;
+            // Emptied once taken, so a line-end arriving on its own does not handle it again.
+            m_RecievedBuffer = string.Empty;
 
             if (result.ToUpperInvariant().StartsWith("!KV")) // wait for set KV
             {
@@ -221,16 +237,14 @@ namespace FENVOZO.XRaySource
                     m_KVMAConstraintValidator.ToSetKV = m_State.KV;
                 }
 
-                // The mA digits are multiplied by 10. For example, "247" gives 2470. SetMA,
-                // however, sends whole units, not tenths.
-                m_State.MA = int.Parse(result.Substring(6, 3)) * 10.0f;
+                // The mA digits are whole units, as SetMA sends them. For example, "247" gives 247.
+                m_State.MA = int.Parse(result.Substring(6, 3));
                 if (m_KVMAConstraintValidator != null && m_KVMAConstraintValidator.ToSetMA < 0 && m_KVMAConstraintValidator.ToSetMA != m_State.MA)
                 {
                     m_KVMAConstraintValidator.ToSetMA = m_State.MA;
                 }
-                // This value is stored without conversion, unlike the GULMAY minutes-to-seconds
-                // step.
-                m_State.ExpTime = float.Parse(result.Substring(9, 3));
+                // Time is reported in minutes, as SetExpTime sends it, and stored in seconds.
+                m_State.ExpTime = float.Parse(result.Substring(9, 3)) * 60;
 
                 if (m_KVMAConstraintValidator != null && m_KVMAConstraintValidator.ToSetEXPTime < 0 && m_KVMAConstraintValidator.ToSetEXPTime != (int)m_State.ExpTime)
                 {
@@ -262,18 +276,24 @@ namespace FENVOZO.XRaySource
         {
             if (wait)
             {
-                if (SendData(data))
+                // After any command the worker has on the line.
+                lock (m_SendLocker)
                 {
-                    if (!m_CommandExecuted.WaitOne(2000))
+                    // A completion left from an earlier command must not release this wait.
+                    m_CommandExecuted.Reset();
+                    if (SendData(data))
                     {
-                        Console.WriteLine("Send command timeout:{0}", data);
+                        if (!m_CommandExecuted.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", data);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("Send command failed:{0}", data);
                         return;
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", data);
-                    return;
                 }
             }
             else
@@ -391,8 +411,8 @@ namespace FENVOZO.XRaySource
                 m_CommandQueue.Clear();
             }
 
-            // The event is pre-set to release a worker that is waiting on an earlier reply. The
-            // direct wait below may return at once because of this.
+            // The event is pre-set to release a worker that is waiting on an earlier reply; the
+            // direct send below resets it before it writes.
             m_CommandExecuted.Set();
             SendCommand("#ON\r", true); //electricity on;
         }

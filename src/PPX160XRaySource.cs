@@ -53,6 +53,11 @@ namespace FENVOZO.XRaySource
         /// </summary>
         private string CurrentCmdStrSync = "";
         /// <summary>
+        /// Held by the synchronous caller, the poll loop or the UI, for its send and wait, so two
+        /// callers never share the event and header above at once.
+        /// </summary>
+        private object m_SyncSendLocker = new object();
+        /// <summary>
         /// Same as above, but for the command the queue worker last sent.
         /// </summary>
         private string CurrentCmdStrASync = "";
@@ -210,25 +215,28 @@ namespace FENVOZO.XRaySource
         /// </summary>
         private void SendCommand(string data, bool wait = false)
         {
-            // Synchronous path. It blocks the caller for up to 2 s on a reply whose header is a
-            // prefix of the command. On a timeout or a failed write it only logs, and nothing is
-            // retried.
+            // Synchronous path. It blocks the caller, after any other synchronous caller, for up to
+            // 2 s on a reply whose header is a prefix of the command. On a timeout or a failed
+            // write it only logs, and nothing is retried.
             if (wait)
             {
-                m_CommandExecutedSync.Reset();
-                if (SendData(data))
+                lock (m_SyncSendLocker)
                 {
-                    CurrentCmdStrSync = data;
-                    if (!m_CommandExecutedSync.WaitOne(2000))
+                    m_CommandExecutedSync.Reset();
+                    if (SendData(data))
                     {
-                        Console.WriteLine("Send command timeout:{0}", data);
+                        CurrentCmdStrSync = data;
+                        if (!m_CommandExecutedSync.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", data);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("Send command failed:{0}", data);
                         return;
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", data);
-                    return;
                 }
             }
             else

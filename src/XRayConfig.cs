@@ -147,8 +147,8 @@ namespace FENVOZO.XRaySource
         public string CurrentXRaySourceName
         {
             get { return m_CurrentXRaySourceName; }
-            // Setting the name also resolves the matching entry. If no entry has that name,
-            // FindNode's result is null and the CurrentXRayInfo setter throws on value.Name.
+            // Setting the name also resolves the matching entry. If no entry has that name, the
+            // name stays and CurrentXRayInfo becomes null.
             set
             {
                 m_CurrentXRaySourceName = value;
@@ -166,9 +166,12 @@ namespace FENVOZO.XRaySource
             {
                 m_CurrentXRayInfo = value;
                 OnPropertyChanged("CurrentXRayInfo");
-                // Keeps the name in sync with the chosen entry. The field is written directly so
-                // the name setter does not run again and loop.
-                m_CurrentXRaySourceName = value.Name;
+                // Keeps the name in sync with the chosen entry, if there is one. The field is
+                // written directly so the name setter does not run again and loop.
+                if (value != null)
+                {
+                    m_CurrentXRaySourceName = value.Name;
+                }
             }
         }
 

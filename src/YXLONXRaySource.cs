@@ -20,6 +20,11 @@ namespace FENVOZO.XRaySource
         private Queue m_CommandQueue = Queue.Synchronized(new Queue());
         private AutoResetEvent m_CommandExecuted = new AutoResetEvent(false);
         private AutoResetEvent m_CommandEnqueue = new AutoResetEvent(false);
+        /// <summary>
+        /// Held by whoever has a frame on the line, the sender thread or a synchronous send, so
+        /// the two never write the port or share the ack event at once.
+        /// </summary>
+        private object m_SendLocker = new object();
         private string m_RecievedBuffer;
         private bool m_IsAutoRefresh;
         private string CurrentCmdStr;
@@ -106,34 +111,39 @@ namespace FENVOZO.XRaySource
                 return;
 
             Console.WriteLine("RS232_DataReceived:{0}", m_RecievedBuffer);
-            data = m_RecievedBuffer;
-            if (data.StartsWith("@008XR"))      //AE
+            // One read may hold several frames, such as an acknowledgement and the status that
+            // follows it, so each frame is handled on its own.
+            foreach (string frame in m_RecievedBuffer.Split(new[] { EOR }, StringSplitOptions.RemoveEmptyEntries))
             {
-                // An acknowledgement frame releases the sender thread, which is waiting on
-                // m_CommandExecuted.
-                m_CommandExecuted.Set();
-            }
-            if (data.StartsWith("@024XR"))    //BB0
-            {
-                // Reads 16 characters from offset 7 as a binary number. Bit 0 gives the X-ray on
-                // state. For example, "0000000000000001" gives ErrorCode 1 and XRayOn true.
-                m_State.ErrorCode = Convert.ToInt32(data.Substring(7, 16), 2);
-                m_State.XRayOn = (m_State.ErrorCode & 0x1) > 0;
-            }
-            if (data.StartsWith("@017XR"))     //BB2
-            {
-                // Three kV digits at offset 9 and three mA digits at offset 12, in tenths. For
-                // example, "160" and "050" give 160 kV and 5.0 mA.
-                m_State.KV = Convert.ToInt32(data.Substring(9, 3));
-                m_State.MA = Convert.ToInt32(data.Substring(12, 3)) / 10.0f;
-            }
-
-            if (data.StartsWith("@188XR"))  //BB1
-            {
-                using (StringReader reader = new StringReader(data.Substring(6, data.Length - 6)))
+                data = frame;
+                if (data.StartsWith("@008XR"))      //AE
                 {
-                    // The model is the first line of the text after the 6-character header.
-                    Model = reader.ReadLine();
+                    // An acknowledgement frame releases the sender thread, which is waiting on
+                    // m_CommandExecuted.
+                    m_CommandExecuted.Set();
+                }
+                if (data.StartsWith("@024XR"))    //BB0
+                {
+                    // Reads 16 characters from offset 7 as a binary number. Bit 0 gives the X-ray on
+                    // state. For example, "0000000000000001" gives ErrorCode 1 and XRayOn true.
+                    m_State.ErrorCode = Convert.ToInt32(data.Substring(7, 16), 2);
+                    m_State.XRayOn = (m_State.ErrorCode & 0x1) > 0;
+                }
+                if (data.StartsWith("@017XR"))     //BB2
+                {
+                    // Three kV digits at offset 9 and three mA digits at offset 12, in tenths. For
+                    // example, "160" and "050" give 160 kV and 5.0 mA.
+                    m_State.KV = Convert.ToInt32(data.Substring(9, 3));
+                    m_State.MA = Convert.ToInt32(data.Substring(12, 3)) / 10.0f;
+                }
+
+                if (data.StartsWith("@188XR"))  //BB1
+                {
+                    using (StringReader reader = new StringReader(data.Substring(6, data.Length - 6)))
+                    {
+                        // The model is the first line of the text after the 6-character header.
+                        Model = reader.ReadLine();
+                    }
                 }
             }
         }
@@ -143,13 +153,16 @@ namespace FENVOZO.XRaySource
             m_IsAutoRefresh = on;
             if (on)
             {
-                // Polls forever on a pool thread. Calling AutoRefreshState(false) only clears the
-                // flag and does not stop the loop.
+                // Polls on a pool thread, a round at a time once the last one has drained, until
+                // AutoRefreshState(false) clears the flag.
                 System.Threading.ThreadPool.QueueUserWorkItem((o) =>
                     {
-                        while (true)
+                        while (m_IsAutoRefresh)
                         {
-                            RefreshState();
+                            if (m_CommandQueue.Count == 0)
+                            {
+                                RefreshState();
+                            }
                             System.Threading.Thread.Sleep(1000);
                         }
                     }
@@ -194,45 +207,54 @@ namespace FENVOZO.XRaySource
                             if (string.IsNullOrEmpty(cmd))
                                 continue;
 
-                            if (SendData(cmd))
+                            lock (m_SendLocker)
                             {
-                                if (!this.m_CommandExecuted.WaitOne(2000))
+                                if (SendData(cmd))
                                 {
-                                    Console.WriteLine("Send command timeout:{0}", cmd);
+                                    if (!this.m_CommandExecuted.WaitOne(2000))
+                                    {
+                                        Console.WriteLine("Send command timeout:{0}", cmd);
+                                    }
                                 }
-                            }
-                            else
-                            {
-                                Console.WriteLine("Send command failed:{0}", cmd);
-                                // Waits after a failed write so that a port that is down is not
-                                // retried in a tight loop.
-                                System.Threading.Thread.Sleep(1000);
+                                else
+                                {
+                                    Console.WriteLine("Send command failed:{0}", cmd);
+                                    // Waits after a failed write so that a port that is down is not
+                                    // retried in a tight loop.
+                                    System.Threading.Thread.Sleep(1000);
+                                }
                             }
                         }
                     }
                 });
             refreshThread.Name = "CommandProc";
+            refreshThread.IsBackground = true;
             refreshThread.Start();
         }
 
         /// <summary>
-        /// wait=true sends on the caller's thread and blocks for up to 2 s. wait=false only queues
-        /// the command for the sender thread.
+        /// wait=true sends on the caller's thread, after any frame the sender thread has on the
+        /// line, and blocks for up to 2 s. wait=false only queues the command for the sender thread.
         /// </summary>
         private void SendCommand(string data, bool wait = false)
         {
             if (wait)
             {
-                if (SendData(data))
+                lock (m_SendLocker)
                 {
-                    if (!this.m_CommandExecuted.WaitOne(2000))
+                    // An acknowledgement left from an earlier frame must not release this wait.
+                    this.m_CommandExecuted.Reset();
+                    if (SendData(data))
                     {
-                        Console.WriteLine("Send command timeout:{0}", data);
+                        if (!this.m_CommandExecuted.WaitOne(2000))
+                        {
+                            Console.WriteLine("Send command timeout:{0}", data);
+                        }
                     }
-                }
-                else
-                {
-                    Console.WriteLine("Send command failed:{0}", data);
+                    else
+                    {
+                        Console.WriteLine("Send command failed:{0}", data);
+                    }
                 }
                 return;
             }
@@ -269,9 +291,9 @@ namespace FENVOZO.XRaySource
         {
             if (m_KVMAConstraintValidator.VerifyKV(kv))
             {
-                // Frame layout: kV in 3 digits, then mA 000. For example, SetKV(90) sends
-                // "@017RBC00090000S" followed by EOR.
-                SendCommand(string.Format("@017RBC00{0}000S{1}", kv.ToString("d3"), EOR), false);
+                // Frame layout: kV in 3 digits, then the tube's present mA in tenths, so the current
+                // is kept. For example, SetKV(90) at 2.5 mA sends "@017RBC00090025S" followed by EOR.
+                SendCommand(string.Format("@017RBC00{0}{1}S{2}", kv.ToString("d3"), ((int)(m_State.MA * 10)).ToString("d3"), EOR), false);
                 // Remembered so that SetMA can check mA against the last kV requested.
                 m_LastSettingKV = kv;
             }
@@ -291,8 +313,9 @@ namespace FENVOZO.XRaySource
             }
             if (m_KVMAConstraintValidator.Verify(m_LastSettingKV, ma))
             {
-                // mA is sent in tenths. For example, 2.5 mA becomes "025".
-                SendCommand(string.Format("@017RBC00000{0}S{1}", ((int)(ma * 10)).ToString("d3"), EOR), false);
+                // mA is sent in tenths, after the kV it was checked against, so the voltage is kept.
+                // For example, 2.5 mA becomes "025".
+                SendCommand(string.Format("@017RBC00{0}{1}S{2}", m_LastSettingKV.ToString("d3"), ((int)(ma * 10)).ToString("d3"), EOR), false);
             }
             else
             {
@@ -318,8 +341,7 @@ namespace FENVOZO.XRaySource
                 this.m_CommandQueue.Clear();
             }
             // The event is set here to wake the sender thread if it is blocked waiting on an old
-            // command. This is an AutoResetEvent, so if nothing consumes the signal, the
-            // synchronous send below can see it and return before the real acknowledgement.
+            // command; the synchronous send below resets it before it writes.
             this.m_CommandExecuted.Set();
 
             // Sends the validator's ToSetKV and ToSetMA values together, synchronously. The

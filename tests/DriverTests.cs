@@ -28,10 +28,22 @@ namespace FENVOZO.XRaySource.Tests
         [Fact]
         public void Gulmay()
         {
-            IXRaySource source = Create("GULMAYXRaySource", new Tube("GULMAY", null));
+            // A tube that doesn't answer the power-on (this one speaks CP) leaves it unconnected.
+            Assert.False(Create("GULMAYXRaySource", new Tube("CP", null)).State.IsConnected);
+            Tube tube = new Tube("GULMAY", null);
+            IXRaySource source = Create("GULMAYXRaySource", tube);
             Assert.True(source.State.IsConnected);
             SetAndExpose(source, 150, 2.5f, 3.5f, -5, 120, () => source.State.XRayOn);
             Assert.Equal(120, source.State.ExpTime);
+
+            // Against a slow tube, polls are queued no faster than they drain, so a kV still goes
+            // out within a round of polls.
+            tube.ReplyDelay = 500;
+            Thread.Sleep(10000);
+            Stopwatch watch = Stopwatch.StartNew();
+            source.SetKV(160);
+            WaitFor(() => tube.KV == 160, "the kV");
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(6), "The kV took " + watch.Elapsed);
         }
 
         [Fact]
@@ -56,7 +68,11 @@ namespace FENVOZO.XRaySource.Tests
             SetAndExpose(source, 120, 2.5f, 3.5f, 170, 10, () => source.State.XRayOn);
             // YXLON sends no time; the driver keeps it in the validator.
             Assert.Equal(10, source.KVMAConstraintValidator.ToSetEXPTime);
-            // StartExp sent the validator's kV and mA.
+            // StartExp sends the validator's kV and mA; a kV change during the exposure keeps the mA.
+            source.StartExp();
+            WaitFor(() => source.State.MA == 2.5f, "the validator's mA");
+            source.SetKV(130);
+            WaitFor(() => tube.KV == 130, "the new kV");
             Assert.Equal(25, tube.MA);
         }
 
@@ -96,8 +112,7 @@ namespace FENVOZO.XRaySource.Tests
         }
 
         /// <summary>
-        /// The YXLON driver's polls go out one per 2 s while their queue grows, so a reading can
-        /// take 10 s or more to come back.
+        /// A YXLON reading can take several seconds to come back, as its polls go out 1 s apart.
         /// </summary>
         private static void WaitFor(Func<bool> condition, string what)
         {

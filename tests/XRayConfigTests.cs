@@ -32,6 +32,14 @@ namespace FENVOZO.XRaySource.Tests
             Assert.Equal(19200, config.CurrentXRayInfo.BaudRate);
             Assert.Equal("/dev/ttyS3", config.CurrentXRayInfo.ComunicationPort);
             Assert.Equal(3, config.SubNodes.Count);
+
+            // A name with no entry leaves no entry chosen, when set and when loaded.
+            config.CurrentXRaySourceName = "GONE";
+            Assert.Null(config.CurrentXRayInfo);
+            config.Save();
+            config.Load();
+            Assert.Equal("GONE", config.CurrentXRaySourceName);
+            Assert.Null(config.CurrentXRayInfo);
         }
     }
 }

@@ -78,6 +78,16 @@ namespace TubeStandIn
         }
 
         /// <summary>
+        /// How long the tube takes over each answer, in milliseconds; 0 by default.
+        /// </summary>
+        private int m_ReplyDelay;
+        public int ReplyDelay
+        {
+            get { return m_ReplyDelay; }
+            set { m_ReplyDelay = value; }
+        }
+
+        /// <summary>
         /// Opens the pseudo-terminal pair, starts answering and returns the slave's path: the port
         /// to give the driver.
         /// </summary>
@@ -180,6 +190,7 @@ namespace TubeStandIn
             {
                 return;
             }
+            Thread.Sleep(ReplyDelay);
             List<byte> data = new List<byte>(Encoding.ASCII.GetBytes(reply));
             if (m_Protocol == "ICM")
             {
@@ -281,8 +292,7 @@ namespace TubeStandIn
         }
 
         /// <summary>
-        /// kV in kV, mA in whole units, time in minutes. ?SE reports the mA divided by 10 and the
-        /// time in seconds, the units the driver reads them in.
+        /// kV in kV, mA in whole units, time in minutes; ?SE reports them in the same units.
         /// </summary>
         private string AnswerICM(string cmd)
         {
@@ -297,7 +307,7 @@ namespace TubeStandIn
                 case "?ST":
                     return "!ST" + (XRayOn ? "01" : "00");
                 case "?SE":
-                    return "!SE" + KV.ToString("d3") + (MA / 10).ToString("d3") + (Time * 60).ToString("d3");
+                    return "!SE" + KV.ToString("d3") + MA.ToString("d3") + Time.ToString("d3");
             }
             if (cmd.StartsWith("#kV"))
             {
@@ -319,35 +329,27 @@ namespace TubeStandIn
 
         /// <summary>
         /// kV in kV, mA in tenths. A frame is "@", its total length in 3 digits, the body and 0x1A.
-        /// Only a set command is acknowledged; a poll gets its data frame alone.
+        /// Every command is acknowledged; a poll's data frame follows its acknowledgement.
         /// </summary>
         private string AnswerYxlon(string cmd)
         {
+            string ack = YxlonFrame("XR0");
             switch (cmd)
             {
                 case "@009RBB0":
-                    return YxlonFrame("XR0" + Convert.ToString(XRayOn ? 1 : 0, 2).PadLeft(16, '0'));
+                    return ack + YxlonFrame("XR0" + Convert.ToString(XRayOn ? 1 : 0, 2).PadLeft(16, '0'));
                 case "@009RBB1":
-                    return YxlonFrame(("XR" + m_Model + "\r\n").PadRight(183));
+                    return ack + YxlonFrame(("XR" + m_Model + "\r\n").PadRight(183));
                 case "@009RBB2":
-                    return YxlonFrame("XR000" + KV.ToString("d3") + MA.ToString("d3") + "0");
+                    return ack + YxlonFrame("XR000" + KV.ToString("d3") + MA.ToString("d3") + "0");
             }
             if (cmd.StartsWith("@017RBC00") && cmd.Length == 16)
             {
-                // A 000 field keeps that value; both 000 switch X-rays off, both set switch them on.
-                int kv = int.Parse(cmd.Substring(9, 3));
-                int ma = int.Parse(cmd.Substring(12, 3));
-                KV = kv > 0 ? kv : KV;
-                MA = ma > 0 ? ma : MA;
-                if (kv == 0 && ma == 0)
-                {
-                    XRayOn = false;
-                }
-                else if (kv > 0 && ma > 0)
-                {
-                    XRayOn = true;
-                }
-                return YxlonFrame("XR0");
+                // Both fields are set as sent; X-rays are on while kV and mA are both above 0.
+                KV = int.Parse(cmd.Substring(9, 3));
+                MA = int.Parse(cmd.Substring(12, 3));
+                XRayOn = KV > 0 && MA > 0;
+                return ack;
             }
             return null;
         }
