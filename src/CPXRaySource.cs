@@ -19,7 +19,7 @@ namespace FENVOZO.XRaySource
         /// at once while a port exists.
         /// </summary>
         private static System.IO.Ports.SerialPort m_RS232;
-        private AutoResetEvent m_ModelQuerySigal = new AutoResetEvent(false);
+        private AutoResetEvent m_ModelQuerySignal = new AutoResetEvent(false);
         private bool m_IsAutoRefresh = false;
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace FENVOZO.XRaySource
         /// The model query must succeed within 5000 ms, otherwise the port is closed and nulled and
         /// IsConnected stays false, leaving the instance reusable for another attempt.
         /// </summary>
-        public void Initialize(string com, int bouteRate, System.IO.Ports.Parity p, int dataBits, System.IO.Ports.StopBits stopbits)
+        public void Initialize(string com, int baudRate, System.IO.Ports.Parity p, int dataBits, System.IO.Ports.StopBits stopbits)
         {
             if (m_RS232 != null)
             {
@@ -54,7 +54,7 @@ namespace FENVOZO.XRaySource
             }
             try
             {
-                m_RS232 = new System.IO.Ports.SerialPort(com, bouteRate, p, dataBits, stopbits);
+                m_RS232 = new System.IO.Ports.SerialPort(com, baudRate, p, dataBits, stopbits);
                 m_RS232.DiscardNull = true;
                 m_RS232.DtrEnable = true;
                 m_RS232.RtsEnable = true;
@@ -64,7 +64,7 @@ namespace FENVOZO.XRaySource
                 StartCommandProc();
                 m_RS232.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(RS232_DataReceived);
                 QueryModelAndTriggerInitValidator();
-                if (!m_ModelQuerySigal.WaitOne(5000))
+                if (!m_ModelQuerySignal.WaitOne(5000))
                 {
                     Console.WriteLine("Init XRay source controller time out");
                     try
@@ -242,7 +242,7 @@ namespace FENVOZO.XRaySource
                     {
                         m_KVMAConstraintValidator = new CP_120B_Validator();
                     }
-                    m_ModelQuerySigal.Set();
+                    m_ModelQuerySignal.Set();
                 }
                 catch { }
                 if (CurrentCmdStr.StartsWith("?TYPE"))

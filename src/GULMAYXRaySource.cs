@@ -35,7 +35,7 @@ namespace FENVOZO.XRaySource
         IKVMAConstraintValidator m_KVMAConstraintValidator = new GULMAY_Validator();
         CPXRaySourceState m_State = new CPXRaySourceState();
 
-        public void Initialize(string com, int bouteRate, Parity p, int dataBits, StopBits stopbits)
+        public void Initialize(string com, int baudRate, Parity p, int dataBits, StopBits stopbits)
         {
             // A repeated call does nothing here, even when the existing port was opened by another
             // instance.
@@ -49,7 +49,7 @@ namespace FENVOZO.XRaySource
             {
                 // If the constructor or Open throws, the catch below closes the port and resets it
                 // to null. IsConnected then stays false and Initialize can be called again.
-                m_RS232 = new SerialPort(com, bouteRate, p, dataBits, stopbits);
+                m_RS232 = new SerialPort(com, baudRate, p, dataBits, stopbits);
                 m_RS232.DiscardNull = true;
                 m_RS232.DtrEnable = true;
                 m_RS232.RtsEnable = true;

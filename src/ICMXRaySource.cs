@@ -34,7 +34,7 @@ namespace FENVOZO.XRaySource
         IKVMAConstraintValidator m_KVMAConstraintValidator = new ICM_Validator();
         CPXRaySourceState m_State = new CPXRaySourceState();
 
-        public void Initialize(string com, int bouteRate, Parity p, int dataBits, StopBits stopbits)
+        public void Initialize(string com, int baudRate, Parity p, int dataBits, StopBits stopbits)
         {
             if (m_RS232 != null)
             {
@@ -44,7 +44,7 @@ namespace FENVOZO.XRaySource
 
             try
             {
-                m_RS232 = new SerialPort(com, bouteRate, p, dataBits, stopbits);
+                m_RS232 = new SerialPort(com, baudRate, p, dataBits, stopbits);
                 m_RS232.DiscardNull = true;
                 m_RS232.DtrEnable = true;
                 m_RS232.RtsEnable = true;

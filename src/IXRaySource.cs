@@ -54,7 +54,7 @@ namespace FENVOZO.XRaySource
     /// </summary>
     public interface IXRaySource
     {
-        void Initialize(string com, int bouteRate, Parity p, int dataBits, StopBits stopbits);
+        void Initialize(string com, int baudRate, Parity p, int dataBits, StopBits stopbits);
 
         IKVMAConstraintValidator KVMAConstraintValidator { get; }
 

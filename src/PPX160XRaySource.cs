@@ -267,8 +267,8 @@ namespace FENVOZO.XRaySource
                 buffer.Add(ETX);
 
                 //添加和校验
-                byte and = (byte)buffer.Sum(i => i);
-                buffer.Add(and);
+                byte checksum = (byte)buffer.Sum(i => i);
+                buffer.Add(checksum);
 
                 // A write exception, such as a closed port or a timeout, turns into a false
                 // return.
@@ -301,7 +301,7 @@ namespace FENVOZO.XRaySource
         /// <summary>
         /// 初始化
         /// </summary>
-        public void Initialize(string com, int bouteRate, Parity p, int dataBits, StopBits stopbits)
+        public void Initialize(string com, int baudRate, Parity p, int dataBits, StopBits stopbits)
         {
             // Returns without doing anything if the port already exists. It is only retried after
             // a failure has reset m_RS232 to null.
@@ -313,7 +313,7 @@ namespace FENVOZO.XRaySource
             m_XInfo = new XRayInfo()
             {
                 ComunicationPort = com,
-                BaudRate = bouteRate,
+                BaudRate = baudRate,
                 Parity = (int)p,
                 DataBits = dataBits,
                 StopBits = (int)stopbits
@@ -321,7 +321,7 @@ namespace FENVOZO.XRaySource
 
             try
             {
-                m_RS232 = new SerialPort(com, bouteRate, p, dataBits, stopbits);
+                m_RS232 = new SerialPort(com, baudRate, p, dataBits, stopbits);
 
                 m_RS232.DiscardNull = true;
                 m_RS232.DtrEnable = true;

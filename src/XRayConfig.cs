@@ -43,7 +43,7 @@ namespace FENVOZO.XRaySource
             return rslt;
         }
 
-        #region Genic Info
+        #region Generic Info
         /// <summary>
         /// These defaults apply only to an entry that does not set the value. The file written by
         /// Load gives every entry its own port settings.
@@ -107,7 +107,7 @@ namespace FENVOZO.XRaySource
                 m_DisplayStr = value;
             }
         }
-        #endregion //Genic Info
+        #endregion //Generic Info
     }
 
     /// <summary>

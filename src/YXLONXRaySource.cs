@@ -51,7 +51,7 @@ namespace FENVOZO.XRaySource
             }
         }
 
-        public void Initialize(string com, int bouteRate, System.IO.Ports.Parity p, int dataBits, System.IO.Ports.StopBits stopbits)
+        public void Initialize(string com, int baudRate, System.IO.Ports.Parity p, int dataBits, System.IO.Ports.StopBits stopbits)
         {
             if (m_RS232 != null)
             {
@@ -60,7 +60,7 @@ namespace FENVOZO.XRaySource
 
             try
             {
-                m_RS232 = new SerialPort(com, bouteRate, p, dataBits, stopbits);
+                m_RS232 = new SerialPort(com, baudRate, p, dataBits, stopbits);
                 m_RS232.DiscardNull = true;
                 m_RS232.DtrEnable = true;
                 m_RS232.RtsEnable = true;
@@ -187,7 +187,7 @@ namespace FENVOZO.XRaySource
         /// </summary>
         private void StartCommandProc()
         {
-            Thread refreshThread = new Thread(() =>
+            Thread commandThread = new Thread(() =>
                 {
                     while (true)
                     {
@@ -227,9 +227,9 @@ namespace FENVOZO.XRaySource
                         }
                     }
                 });
-            refreshThread.Name = "CommandProc";
-            refreshThread.IsBackground = true;
-            refreshThread.Start();
+            commandThread.Name = "CommandProc";
+            commandThread.IsBackground = true;
+            commandThread.Start();
         }
 
         /// <summary>
