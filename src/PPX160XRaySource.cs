@@ -612,7 +612,7 @@ namespace FENVOZO.XRaySource
                     catch (Exception)
                     {
                         if (remain != null)
-                            Console.WriteLine(remain, new object[0]);
+                            Console.WriteLine(remain);
                         System.Threading.Thread.Sleep(100);
                     }
                 }

@@ -107,7 +107,7 @@ namespace FENVOZO.XRaySource
 
             // Nothing is parsed until the EOR byte has arrived, because a frame can come in
             // several DataReceived calls.
-            if (!m_RecievedBuffer.EndsWith(((char)0x1A).ToString()))
+            if (!m_RecievedBuffer.EndsWith(EOR.ToString()))
                 return;
 
             Console.WriteLine("RS232_DataReceived:{0}", m_RecievedBuffer);
@@ -348,7 +348,6 @@ namespace FENVOZO.XRaySource
             // defaults -60 and -0.1 would be formatted as negative numbers if these values were
             // never set.
             SendCommand(string.Format("@017RBC00{0}{1}S{2}", this.m_KVMAConstraintValidator.ToSetKV.ToString("d3"), ((int)(this.m_KVMAConstraintValidator.ToSetMA * 10)).ToString("d3"), EOR), true);
-            var time = m_KVMAConstraintValidator.ToSetEXPTime;
         }
 
         public void StopExp()
