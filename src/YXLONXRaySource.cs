@@ -291,9 +291,9 @@ namespace FENVOZO.XRaySource
         {
             if (m_KVMAConstraintValidator.VerifyKV(kv))
             {
-                // Frame layout: kV in 3 digits, then the tube's present mA in tenths, so the current
-                // is kept. For example, SetKV(90) at 2.5 mA sends "@017RBC00090025S" followed by EOR.
-                SendCommand(string.Format("@017RBC00{0}{1}S{2}", kv.ToString("d3"), ((int)(m_State.MA * 10)).ToString("d3"), EOR), false);
+                // Frame layout: kV in 3 digits, then mA 000. For example, SetKV(90) sends
+                // "@017RBC00090000S" followed by EOR.
+                SendCommand(string.Format("@017RBC00{0}000S{1}", kv.ToString("d3"), EOR), false);
                 // Remembered so that SetMA can check mA against the last kV requested.
                 m_LastSettingKV = kv;
             }
@@ -313,9 +313,8 @@ namespace FENVOZO.XRaySource
             }
             if (m_KVMAConstraintValidator.Verify(m_LastSettingKV, ma))
             {
-                // mA is sent in tenths, after the kV it was checked against, so the voltage is kept.
-                // For example, 2.5 mA becomes "025".
-                SendCommand(string.Format("@017RBC00{0}{1}S{2}", m_LastSettingKV.ToString("d3"), ((int)(ma * 10)).ToString("d3"), EOR), false);
+                // mA is sent in tenths. For example, 2.5 mA becomes "025".
+                SendCommand(string.Format("@017RBC00000{0}S{1}", ((int)(ma * 10)).ToString("d3"), EOR), false);
             }
             else
             {

@@ -104,6 +104,8 @@ namespace FENVOZO.XRaySource.Tests
             source.SetMA(nextMA);
             WaitFor(() => source.State.MA == nextMA, "the next mA");
             Assert.Equal(kv, source.State.KV);
+            // Setting kV and mA alone leaves X-rays off until StartExp.
+            Assert.False(xrayOn(), "X-rays went on before StartExp");
 
             source.StartExp();
             WaitFor(xrayOn, "X-rays on");

@@ -345,10 +345,19 @@ namespace TubeStandIn
             }
             if (cmd.StartsWith("@017RBC00") && cmd.Length == 16)
             {
-                // Both fields are set as sent; X-rays are on while kV and mA are both above 0.
-                KV = int.Parse(cmd.Substring(9, 3));
-                MA = int.Parse(cmd.Substring(12, 3));
-                XRayOn = KV > 0 && MA > 0;
+                // A 000 field keeps that value; both 000 switch X-rays off, both set switch them on.
+                int kv = int.Parse(cmd.Substring(9, 3));
+                int ma = int.Parse(cmd.Substring(12, 3));
+                KV = kv > 0 ? kv : KV;
+                MA = ma > 0 ? ma : MA;
+                if (kv == 0 && ma == 0)
+                {
+                    XRayOn = false;
+                }
+                else if (kv > 0 && ma > 0)
+                {
+                    XRayOn = true;
+                }
                 return ack;
             }
             return null;
